@@ -140,12 +140,12 @@ public sealed class GoogleDriveApi : IDisposable
         }
         // 404 is flagged as permanent. 5xx, 408, 409 and 429 are retryable.
         throw new DriveFailure($"GOOGLE_HTTP_{(int)response.StatusCode}", response.StatusCode == HttpStatusCode.NotFound,
-            response.StatusCode >= HttpStatusCode.InternalServerError || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.Conflict or HttpStatusCode.TooManyRequests);
+            response.StatusCode >= HttpStatusCode.InternalServerError || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.Conflict or (HttpStatusCode)429);
     }
 
     internal static async Task<JsonDocument> ReadJson(HttpResponseMessage response, CancellationToken ct)
     {
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var buffer = new MemoryStream();
         var chunk = new byte[4096];
         int read;

@@ -95,8 +95,8 @@ public sealed class IntegrationCredentials
             // The blob must be at least 48 bytes (the 32-byte header plus one credential byte) and
             // carry this ID and revision, or it is treated as unavailable.
             if (protectedValue is null || protectedValue.Length < 48 ||
-                new Guid(protectedValue.AsSpan(0, 16)) != id ||
-                new Guid(protectedValue.AsSpan(16, 16)).ToString("N") != stored.Value.Revision)
+                new Guid(protectedValue.AsSpan(0, 16).ToArray()) != id ||
+                new Guid(protectedValue.AsSpan(16, 16).ToArray()).ToString("N") != stored.Value.Revision)
                 throw new DriveFailure("SECRET_UNAVAILABLE", true);
             // The credential is copied out before the finally block wipes the whole buffer, so the
             // caller owns the returned array.
@@ -149,8 +149,8 @@ public sealed class IntegrationCredentials
         {
             protectedValue = secrets.Read(stored.Value.Revision);
             if (protectedValue is null) return new("credential_unavailable", "SECRET_MISSING");
-            if (protectedValue.Length < 48 || new Guid(protectedValue.AsSpan(0, 16)) != id ||
-                new Guid(protectedValue.AsSpan(16, 16)).ToString("N") != stored.Value.Revision)
+            if (protectedValue.Length < 48 || new Guid(protectedValue.AsSpan(0, 16).ToArray()) != id ||
+                new Guid(protectedValue.AsSpan(16, 16).ToArray()).ToString("N") != stored.Value.Revision)
                 return new("credential_unavailable", "SECRET_BINDING_INVALID");
             return new("fake_verified");
         }

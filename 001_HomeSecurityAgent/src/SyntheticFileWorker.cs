@@ -56,7 +56,7 @@ public sealed class SyntheticFileWorker
             {
                 var source = Path.Combine(Inbox, lease.InputName);
                 if ((File.GetAttributes(source) & FileAttributes.ReparsePoint) != 0) throw new IOException("Reparse file rejected.");
-                await using var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
                 // The limit is 16 MiB, read from the already opened handle.
                 if (stream.Length > 16 * 1024 * 1024) throw new IOException("Input exceeds limit.");
                 var digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellation));
@@ -64,7 +64,7 @@ public sealed class SyntheticFileWorker
                 // The temp name includes the lease token, so overlapping attempts never share a
                 // temp file. CreateNew fails instead of overwriting.
                 var temp = Path.Combine(Output, lease.Id.ToString("N") + "." + lease.Token + ".tmp");
-                await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     output.Write(bytes, 0, bytes.Length / 2);
                     output.Flush(true);
