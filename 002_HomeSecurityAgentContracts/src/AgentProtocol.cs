@@ -23,7 +23,7 @@ public static class AgentProtocol
         u.Scheme == Uri.UriSchemeHttps &&
         u.Port == 443 &&
         string.IsNullOrEmpty(u.UserInfo) &&
-        u.Host.Equals("camera-panel.example", StringComparison.OrdinalIgnoreCase) &&
+        u.Host.Equals("qualalin.github.io", StringComparison.OrdinalIgnoreCase) &&
         u.AbsolutePath is ("/kamera/" or "/kamera/index.html" or "/kamera/panel.html");
 
     public static string PipeName

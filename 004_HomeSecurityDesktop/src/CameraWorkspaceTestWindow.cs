@@ -110,7 +110,7 @@ try {
                             document.RootElement.GetProperty("ok").GetBoolean()) {
                             // The image is flushed and closed before the next script runs, so the
                             // grid screenshot shows the layout before the extra cameras are added.
-                            await using (FileStream image = File.Create(resultFile + "-grid.png"))
+                            using (FileStream image = File.Create(resultFile + "-grid.png"))
                                 await web.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
                             // Adds cameras 5 to 50 on top of the four from the page, so 50 source
                             // tiles are expected while the grid shows only 9 articles.
@@ -126,7 +126,7 @@ window.chrome.webview.postMessage({phase:'dialog',ok:document.querySelector('dia
                             return;
                         }
                         if (document.RootElement.GetProperty("phase").GetString() == "dialog") {
-                            await using FileStream image = File.Create(resultFile + "-add.png");
+                            using FileStream image = File.Create(resultFile + "-add.png");
                             await web.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
                         }
                         // A "grid" message with ok false or an "error" message also lands here and

@@ -13,7 +13,7 @@ namespace HomeSecurityDesktop;
 
 internal static class Program
 {
-    private const string DesktopVersion = "1.4.170";
+    internal const string DesktopVersion = "1.4.170";
     private const string WebPanelBuild = "306";
     private const string PanelUrl = "https://qualalin.github.io/kamera/?desktop=1&native=windows&host=computer&ui_build=" + WebPanelBuild;
     private const string PublicHost = "qualalin.github.io";
@@ -49,7 +49,7 @@ internal static class Program
                 ok = started && ping.Status == "succeeded" && snapshot.Status == "succeeded",
                 ping = ping.Status,
                 snapshot = snapshot.Status,
-                engine = ping.Result?.GetProperty("mediaEngine").GetString()
+                engine = ping.Result?.GetProperty("media").GetString()
             }));
             return;
         }
@@ -119,7 +119,7 @@ internal static class Program
             // would stop at that check anyway.
             if (!File.Exists(PendingUpdatePath) || AnotherDesktopIsRunning()) return false;
             var pending = JsonSerializer.Deserialize<PendingUpdate>(File.ReadAllText(PendingUpdatePath));
-            var current = Environment.ProcessPath;
+            var current = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             // A malformed or stale pending record is deleted so it is not retried on every start.
             // Only the hash length is checked here; the updater does the full hex check.
             if (pending is null || string.IsNullOrWhiteSpace(current) || string.IsNullOrWhiteSpace(pending.Version) || pending.Sha256?.Length != 64 || string.IsNullOrWhiteSpace(pending.PackagePath) || !File.Exists(pending.PackagePath))
@@ -686,7 +686,7 @@ internal static class Program
                             // Natywny popup nie może uruchamiać kilku równoległych callbacków.
                             if (!root.TryGetProperty("id", out var requestId) ||
                                 requestId.ValueKind != JsonValueKind.String ||
-                                !Guid.TryParse(requestId.GetString(), out _) ||
+                                !Guid.TryParse(requestId.GetString(), out Guid _) ||
                                 !root.TryGetProperty("url", out var start) ||
                                 start.ValueKind != JsonValueKind.String)
                                 return;
@@ -900,7 +900,7 @@ internal static class Program
                 try
                 {
                     await DownloadWithWindowsCurlAsync(url, path, 30, 64 * 1024);
-                    await using var stream = File.OpenRead(path);
+                    using var stream = File.OpenRead(path);
                     return await JsonSerializer.DeserializeAsync<DesktopUpdateManifest>(stream, JsonSerializerOptions.Web);
                 }
                 finally { try { File.Delete(path); } catch { } }
@@ -1159,8 +1159,8 @@ internal static class Program
                     response.EnsureSuccessStatusCode();
                     var total = response.Content.Headers.ContentLength;
                     PublishUpdateState("downloading", "Pobieranie aktualizacji…", total is > 0 ? 0 : null, 0, total);
-                    await using (var source = await response.Content.ReadAsStreamAsync())
-                    await using (target = File.Create(temporaryPath))
+                    using (var source = await response.Content.ReadAsStreamAsync())
+                    using (target = File.Create(temporaryPath))
                     {
                         var buffer = new byte[65_536];
                         long received = 0;
@@ -1201,7 +1201,7 @@ internal static class Program
                 }
                 PublishUpdateState("verifying", "Sprawdzanie pakietu…");
                 string actual;
-                await using (target = File.OpenRead(temporaryPath))
+                using (target = File.OpenRead(temporaryPath))
                 {
                     var hash = await SHA256.HashDataAsync(target);
                     actual = Convert.ToHexString(hash);

@@ -69,3 +69,63 @@ internal static class Wait
         }
     }
 }
+
+/// <summary>
+/// The page side of the WebView2 stand-in: the desktop connects here (HOMESECURITY_WEBVIEW2_PAGE_PORT)
+/// and what is sent arrives as the current page's messages.
+/// </summary>
+internal sealed class PageSide : IDisposable
+{
+    private readonly System.Net.Sockets.TcpListener listener = new(System.Net.IPAddress.Loopback, 0);
+    private System.Net.Sockets.TcpClient? connection;
+    private StreamReader? reader;
+    private StreamWriter? writer;
+
+    public PageSide() => listener.Start();
+    public string Port => ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString();
+
+    /// <summary>Reads the desktop's lines until one matches; the lines before it are passed over.</summary>
+    public System.Text.Json.JsonElement Next(Func<System.Text.Json.JsonElement, bool> match, int seconds = 30)
+    {
+        if (connection is null)
+        {
+            var accept = listener.AcceptTcpClientAsync();
+            if (!accept.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("The desktop did not connect.");
+            connection = accept.Result;
+            reader = new StreamReader(connection.GetStream());
+            writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\n" };
+        }
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var seen = new List<string>();
+        while (DateTime.UtcNow < deadline)
+        {
+            var line = reader!.ReadLineAsync();
+            if (!line.Wait(deadline - DateTime.UtcNow) || line.Result is null) break;
+            seen.Add(line.Result);
+            var element = System.Text.Json.JsonDocument.Parse(line.Result).RootElement;
+            if (match(element)) return element;
+        }
+        throw new TimeoutException("No such line from the desktop; it sent: " + string.Join("\n", seen));
+    }
+
+    public System.Text.Json.JsonElement Next(string type, int seconds = 30) =>
+        Next(e => e.ValueKind == System.Text.Json.JsonValueKind.Object && e.TryGetProperty("type", out var t) && t.GetString() == type, seconds);
+
+    public System.Text.Json.JsonElement Document(int seconds = 30) => Next(e => e.ValueKind == System.Text.Json.JsonValueKind.Object && e.TryGetProperty("document", out _), seconds);
+
+    public void Send(object message) => writer!.WriteLine(System.Text.Json.JsonSerializer.Serialize(message));
+
+    public void Dispose() { connection?.Close(); listener.Stop(); }
+}
+
+internal static class Desktop
+{
+    public static string Program => System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_HomeSecurityDesktop/bin/Debug/HomeSecurityDesktop.exe"));
+
+    public static Run Start(string home, PageSide? page, params string[] args)
+    {
+        var environment = new Dictionary<string, string> { ["XDG_DATA_HOME"] = home };
+        if (page is not null) environment["HOMESECURITY_WEBVIEW2_PAGE_PORT"] = page.Port;
+        return new Run(Program, environment, args);
+    }
+}
