@@ -33,7 +33,7 @@ public static class DriveNativeCommands
       await picked.ValidateFolder(integration,folder,stop.Token);
       // The folder is recorded as verified only after the API check succeeds; any failure throws
       // before this state write.
-      db.SetState("drive."+integration.ToString("N"),("folder_verified",folder));
+      db.SetState("drive."+integration.ToString("N"),new{status="folder_verified",folderId=folder});
       Console.WriteLine("Google Drive: picked folder confirmed by API; credentials saved using DPAPI.");
      }break;
     case "--drive-check-folder" when args.Length==3:

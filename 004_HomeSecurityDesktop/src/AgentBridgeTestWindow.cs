@@ -21,7 +21,7 @@ internal sealed class AgentBridgeTestWindow : Form
     private readonly bool temporary;
     private readonly WebView2 view = new() { Dock = DockStyle.Fill };
     private AgentWebViewBridge? bridge;
-    private Process? agent;
+    private System.Diagnostics.Process? agent;
 
     internal AgentBridgeTestWindow(string[] args)
     {

@@ -13,7 +13,7 @@ internal sealed class AgentRuntime : IDisposable
 {
     private readonly SemaphoreSlim starting = new(1, 1);
     private readonly CancellationTokenSource lifetime = new();
-    private Process? agent;
+    private System.Diagnostics.Process? agent;
 
     internal static string InstalledAgent => Path.Combine(AppContext.BaseDirectory, "Agent", Program.DesktopVersion, "HomeSecurityAgent.exe");
 
