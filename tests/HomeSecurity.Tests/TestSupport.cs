@@ -28,7 +28,7 @@ internal sealed class Run : IDisposable
         start.EnvironmentVariables["TERM"] = "xterm";
         foreach (var pair in environment ?? new Dictionary<string, string>()) start.EnvironmentVariables[pair.Key] = pair.Value;
         process = Process.Start(start)!;
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) { lines.Add(Regex.Replace(e.Data, @"\x1b(\[[0-9;?]*[A-Za-z]|[=>])|\r", "")); Output.Add(e.Data); } };
+        process.OutputDataReceived += (_, e) => { if (e.Data is not null) { var clean = Regex.Replace(e.Data, @"\x1b(\[[0-9;?]*[A-Za-z]|[=>])|\r", ""); lines.Add(clean); Output.Add(clean); } };
         process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Output.Add(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();

@@ -1,0 +1,154 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
+using HomeSecurity.Agent;
+using Xunit;
+
+namespace HomeSecurity.Tests;
+
+/// <summary>
+/// The jobs that talk to Google and the update channel, run inside stubs/network/run (the README's
+/// test command runs the whole suite there), against its stand-in server.
+/// </summary>
+public class NetworkTests
+{
+    private static readonly string Repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    private static string State => Environment.GetEnvironmentVariable("HOMESECURITY_NETWORK_STATE") ?? throw new InvalidOperationException("Run the tests through stubs/network/run.");
+
+    /// <summary>server.py's own commands: "client &lt;file&gt;" or "folder &lt;name&gt;".</summary>
+    internal static string Server(params string[] args)
+    {
+        var start = new ProcessStartInfo("python3", string.Join(" ", new[] { Path.Combine(Repository, "stubs/network/server.py"), args[0], State }.Concat(args.Skip(1)).Select(a => "'" + a + "'")))
+        { UseShellExecute = false, RedirectStandardOutput = true };
+        using var process = System.Diagnostics.Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd().Replace("\n", "");
+        process.WaitForExit();
+        return output;
+    }
+
+    internal static JsonElement StoredFile(string id) => JsonDocument.Parse(File.ReadAllText(Path.Combine(State, "state.json"))).RootElement.GetProperty("files").GetProperty(id);
+
+    private static (int Code, List<string> Output) Agent(string home, string? input, params string[] args)
+    {
+        using var run = new Run("HomeSecurityAgent.exe", new Dictionary<string, string> { ["XDG_DATA_HOME"] = home }, args);
+        if (input is not null) { Thread.Sleep(1500); run.Input.Write(input + "\r"); run.Input.Flush(); }
+        var code = run.Exit(60);
+        return (code, run.Output);
+    }
+
+    internal static Guid Authorize(string home, string client)
+    {
+        var integration = Guid.NewGuid();
+        Assert.Equal(0, Agent(home, null, "--drive-authorize", integration.ToString(), client).Code);
+        return integration;
+    }
+
+    [Fact]
+    public void DriveAuthorizationPickAndFolderChecks()
+    {
+        using var home = new TempDir();
+        var client = home.File("client.json");
+        Server("client", client);
+        var folder = Server("folder", "Nagrania");
+        var integration = Authorize(home.Path, client);
+
+        var refused = Agent(home.Path, "no", "--drive-authorize-full", integration.ToString(), client);
+        Assert.Equal(2, refused.Code);
+        Assert.Contains(refused.Output, line => line.Contains("BROAD_SCOPE_NOT_APPROVED"));
+        Assert.Equal(0, Agent(home.Path, "ALLOW_ALL_FILES", "--drive-authorize-full", integration.ToString(), client).Code);
+
+        Assert.Equal(0, Agent(home.Path, null, "--drive-pick-folder", integration.ToString(), client, folder).Code);
+        var snapshot = new AgentDatabase(Path.Combine(home.Path, "HomeSecurityAgent"), false).Snapshot();
+        var picked = snapshot.GetProperty("state").GetProperty("drive." + integration.ToString("N")).GetProperty("value");
+        Assert.Equal(("folder_verified", folder), (picked.GetProperty("status").GetString(), picked.GetProperty("folderId").GetString()));
+
+        Assert.Equal(0, Agent(home.Path, null, "--drive-check-folder", integration.ToString(), folder).Code);
+        var missing = Agent(home.Path, null, "--drive-check-folder", integration.ToString(), "NoSuchFolder0001");
+        Assert.Equal(2, missing.Code);
+        Assert.Contains(missing.Output, line => line.Contains("GOOGLE_HTTP_404"));
+    }
+
+    [Fact]
+    public void DriveQueueUploadsAndBlocksAChangedFile()
+    {
+        using var home = new TempDir();
+        var client = home.File("client.json");
+        Server("client", client);
+        var folder = Server("folder", "Nagrania");
+        var integration = Authorize(home.Path, client);
+        var clip = home.File("kamera.mp4");
+        var bytes = new byte[9 * 1024 * 1024 + 17];
+        new Random(7).NextBytes(bytes);
+        File.WriteAllBytes(clip, bytes);
+
+        string Enqueue() => Agent(home.Path, null, "--drive-enqueue", integration.ToString(), clip, folder).Output.Single(line => line.StartsWith("Job: ")).Substring(5).Trim();
+        JsonElement Status(string job) => JsonDocument.Parse(Agent(home.Path, null, "--drive-status", job).Output.Last(line => line.StartsWith("{"))).RootElement;
+        var job = Enqueue();
+        Assert.Equal(0, Agent(home.Path, null, "--drive-worker-once").Code);
+        var done = Status(job);
+        Assert.Equal("succeeded", done.GetProperty("status").GetString());
+        var stored = StoredFile(done.GetProperty("remoteId").GetString()!);
+        using (var md5 = MD5.Create())
+            Assert.Equal(BitConverter.ToString(md5.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(), stored.GetProperty("md5Checksum").GetString());
+        Assert.Equal(folder, stored.GetProperty("parents")[0].GetString());
+
+        var changed = Enqueue();
+        File.AppendAllText(clip, "edited");
+        Agent(home.Path, null, "--drive-worker-once");
+        Assert.Equal(("blocked", "LOCAL_FILE_CHANGED"), (Status(changed).GetProperty("status").GetString(), Status(changed).GetProperty("code").GetString()));
+        Assert.Equal(0, Agent(home.Path, null, "--drive-resume", changed).Code);
+        Assert.Equal("queued", Status(changed).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void AccountSignInReturnsTheCodeRejectsForeignUrlsAndCancels()
+    {
+        using var home = new TempDir();
+        using var page = new PageSide();
+        using var desktop = Desktop.Start(home.Path, page);
+        page.Document();
+        var url = "https://your-project-ref.supabase.co/auth/v1/authorize?provider=google&redirect_to=" + Uri.EscapeDataString(HomeSecurityDesktop.DesktopAccountOAuth.ReturnUrl) + "&code_challenge=" + new string('c', 43) + "&code_challenge_method=s256";
+        JsonElement SignIn(string address, bool cancel = false)
+        {
+            var id = Guid.NewGuid().ToString();
+            page.Send(new { type = "desktop.auth.google", id, url = address });
+            if (cancel) page.Send(new { type = "desktop.auth.cancel", id });
+            var result = page.Next("desktop.auth.google.result");
+            Assert.Equal(id, result.GetProperty("id").GetString());
+            return result;
+        }
+        Assert.True(HomeSecurityDesktop.DesktopAccountOAuth.SafeCode(SignIn(url).GetProperty("code").GetString()));
+        Assert.Equal("AUTH_URL_REJECTED", SignIn("https://evil.example/auth/v1/authorize?provider=google").GetProperty("error").GetString());
+        Assert.Equal("AUTH_CANCELLED", SignIn(url, cancel: true).GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task DesktopStorageWorkerUploadsASegmentAndRemovesItsSpoolFile()
+    {
+        using var home = new TempDir();
+        using var page = new PageSide();
+        var client = home.File("client.json");
+        Server("client", client);
+        var folder = Server("folder", "Nagrania");
+        var integration = Authorize(home.Path, client);
+        using var desktop = Desktop.Start(home.Path, page);
+        page.Document();
+        page.Send(new { type = "desktop.update.visibility", visible = true });
+        page.Send(new { type = "storage.policy", id = "p", mode = "both", integrationId = integration, folderId = folder });
+        var revision = page.Next("storage.result").GetProperty("result").GetProperty("revision").GetInt64();
+        var bytes = new byte[300_000];
+        new Random(3).NextBytes(bytes);
+        page.Send(new { type = "storage.begin", id = "b", name = "kamera-2026-12-13_11-00-00.mp4", size = bytes.Length, revision });
+        var transfer = page.Next("storage.result").GetProperty("result").GetProperty("transfer").GetString();
+        page.Send(new { type = "storage.append", id = "a", transfer, offset = 0, data = Convert.ToBase64String(bytes) });
+        page.Next("storage.result");
+        page.Send(new { type = "storage.complete", id = "c", transfer });
+        Assert.True(page.Next("storage.result").GetProperty("result").GetProperty("accepted").GetBoolean());
+
+        var spool = Path.Combine(home.Path, "HomeSecurityAgent", "recording-spool");
+        await Wait.For(() => Directory.GetFiles(spool).Length == 0, 60);
+        var uploaded = JsonDocument.Parse(File.ReadAllText(Path.Combine(State, "state.json"))).RootElement.GetProperty("files").EnumerateObject()
+            .Single(file => file.Value.GetProperty("name").GetString() == "kamera-2026-12-13_11-00-00.mp4").Value;
+        Assert.Equal(bytes.Length.ToString(), uploaded.GetProperty("size").GetString());
+    }
+}
