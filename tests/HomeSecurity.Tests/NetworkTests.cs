@@ -151,4 +151,73 @@ public class NetworkTests
             .Single(file => file.Value.GetProperty("name").GetString() == "kamera-2026-12-13_11-00-00.mp4").Value;
         Assert.Equal(bytes.Length.ToString(), uploaded.GetProperty("size").GetString());
     }
+
+    /// <summary>Answers the update confirmation dialog with Yes, as the user does (xdotool, on the Xvfb display).</summary>
+    private static void ConfirmUpdateDialog()
+    {
+        string window = "";
+        for (var attempt = 0; attempt < 40 && window.Length == 0; attempt++, Thread.Sleep(250))
+        {
+            using var search = System.Diagnostics.Process.Start(new ProcessStartInfo("xdotool", "search --name Potwierd") { UseShellExecute = false, RedirectStandardOutput = true })!;
+            window = search.StandardOutput.ReadToEnd().Split('\n')[0];
+            search.WaitForExit();
+        }
+        Assert.NotEqual("", window);
+        foreach (var key in new[] { "shift+Tab", "space" })
+            System.Diagnostics.Process.Start("xdotool", "key --window " + window + " " + key)!.WaitForExit();
+    }
+
+    [Fact]
+    public async Task UpdateIsOfferedVerifiedStagedAndInstalledByTheUpdater()
+    {
+        using var home = new TempDir();
+        using var install = new TempDir();
+        using var package = new TempDir();
+        using var page = new PageSide();
+        var built = Path.GetDirectoryName(Desktop.Program)!;
+        foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+            foreach (var (root, relative) in new[] { (install.Path, file.Substring(built.Length + 1)), (package.Path, file.Substring(built.Length + 1).Replace("Agent/1.4.170/", "Agent/1.4.171/")) })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, relative))!);
+                File.Copy(file, Path.Combine(root, relative));
+            }
+        File.WriteAllText(Path.Combine(package.Path, "Panel", "index.html"), "<!doctype html><title>1.4.171</title>");
+        var channel = Path.Combine(State, "channel");
+        Directory.CreateDirectory(Path.Combine(channel, "updates"));
+        var zip = Path.Combine(channel, "updates", "HomeSecurityDesktop-1.4.171.zip");
+        File.Delete(zip);
+        System.IO.Compression.ZipFile.CreateFromDirectory(package.Path, zip);
+        string hash;
+        using (var sha = System.Security.Cryptography.SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(zip))).Replace("-", "");
+        void Publish(string sha256) => File.WriteAllText(Path.Combine(channel, "desktop-update.json"), JsonSerializer.Serialize(new { version = "1.4.171", packageUrl = "https://qualalin.github.io/kamera/updates/HomeSecurityDesktop-1.4.171.zip", sha256 }));
+        bool Status(JsonElement e, string status) => e.TryGetProperty("type", out var t) && t.GetString() == "desktop.update.state" && e.GetProperty("status").GetString() == status;
+        Publish(new string('0', 64));
+        try
+        {
+            using var desktop = new Run(Path.Combine(install.Path, "HomeSecurityDesktop.exe"), new Dictionary<string, string> { ["XDG_DATA_HOME"] = home.Path, ["HOMESECURITY_WEBVIEW2_PAGE_PORT"] = page.Port }, false);
+            page.Next(e => Status(e, "available"));
+            page.Send(new { type = "desktop.update.visibility", visible = true });
+            page.Send(new { type = "desktop.update.request" });
+            ConfirmUpdateDialog();
+            Assert.Contains("sumę kontrolną", page.Next(e => Status(e, "error")).GetProperty("message").GetString());
+
+            Publish(hash);
+            page.Send(new { type = "desktop.update.check" });
+            page.Next(e => Status(e, "available"));
+            page.Send(new { type = "desktop.update.request" });
+            ConfirmUpdateDialog();
+            var prepare = page.Next("desktop.update.prepare");
+            page.Send(new { type = "desktop.update.prepared", id = prepare.GetProperty("id").GetString(), ok = true });
+            var events = Path.Combine(home.Path, "HomeSecurityDesktop", "Diagnostics", "events.ndjson");
+            await Wait.For(() => File.ReadAllText(events).Contains("update-installed"), 60);
+            Assert.Equal("<!doctype html><title>1.4.171</title>", File.ReadAllText(Path.Combine(install.Path, "Panel", "index.html")));
+            Assert.True(File.Exists(Path.Combine(install.Path, "Agent", "1.4.171", "HomeSecurityAgent.exe")));
+            await Wait.For(() => File.ReadAllLines(events).Count(line => line.Contains("desktop-start")) == 2, 30);
+        }
+        finally
+        {
+            // The relaunched program is the updater's child: end it and the agent it started.
+            System.Diagnostics.Process.Start("pkill", "-f " + install.Path)!.WaitForExit();
+        }
+    }
 }

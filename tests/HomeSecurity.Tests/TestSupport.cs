@@ -21,10 +21,17 @@ internal sealed class Run : IDisposable
     private readonly Process process;
     private readonly System.Collections.Concurrent.BlockingCollection<string> lines = new();
 
-    public Run(string program, IDictionary<string, string>? environment, params string[] args)
+    public Run(string program, IDictionary<string, string>? environment, params string[] args) : this(program, environment, true, args)
+    {
+    }
+
+    /// <summary>Without a terminal, what the program starts outlives it, as on Windows.</summary>
+    public Run(string program, IDictionary<string, string>? environment, bool terminal, params string[] args)
     {
         var line = string.Join(" ", new[] { "mono", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) }.Concat(args).Select(arg => "'" + arg + "'"));
-        var start = new ProcessStartInfo("script", "-qfec \"" + line + "\" /dev/null") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        var start = terminal ? new ProcessStartInfo("script", "-qfec \"" + line + "\" /dev/null") : new ProcessStartInfo("sh", "-c \"exec " + line + "\"");
+        start.UseShellExecute = false;
+        start.RedirectStandardOutput = start.RedirectStandardError = start.RedirectStandardInput = true;
         start.EnvironmentVariables["TERM"] = "xterm";
         foreach (var pair in environment ?? new Dictionary<string, string>()) start.EnvironmentVariables[pair.Key] = pair.Value;
         process = Process.Start(start)!;
