@@ -170,5 +170,25 @@ public class AgentRuleTests
             cmd.ExecuteNonQuery();
         }
         Assert.Throws<InvalidDataException>(() => new AgentDatabase(dir.Path));
+
+        // A version 3 database keeps its integrations when it is migrated.
+        using var old = new TempDir();
+        var migrations = (string[])typeof(AgentDatabase).GetField("Migrations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        using (var c = new SqliteConnection("Data Source=" + old.File("agent.db")))
+        {
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = string.Join(";", migrations.Take(3)) + ";CREATE TABLE schema_version(version INTEGER NOT NULL); INSERT INTO schema_version VALUES(3);" +
+                "INSERT INTO integrations VALUES('" + Guid.Empty + "','fake','r1','configured_unverified','now')";
+            cmd.ExecuteNonQuery();
+        }
+        new AgentDatabase(old.Path);
+        using (var c = new SqliteConnection("Data Source=" + old.File("agent.db")))
+        {
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "SELECT (SELECT version FROM schema_version) || ':' || (SELECT revision FROM integrations) || ':' || (SELECT COUNT(*) FROM drive_uploads)";
+            Assert.Equal("5:r1:0", cmd.ExecuteScalar());
+        }
     }
 }

@@ -151,4 +151,22 @@ public class DriveRuleTests
         Assert.Equal("OAUTH_CLIENT_FILE_INVALID", (await Assert.ThrowsAsync<DriveFailure>(() => GoogleDriveAuthorization.Authorize(client, drive.Integration, drive.Credentials, default))).Code);
         await Assert.ThrowsAsync<ArgumentException>(() => GoogleDriveAuthorization.Authorize(client, drive.Integration, drive.Credentials, default, true, "folder123456"));
     }
+
+    [Fact]
+    public async Task AuthorizationCallbackIgnoresAForeignStateAndStopsOnDenial()
+    {
+        using var drive = new Drive();
+        var client = drive.Dir.File("client.json");
+        File.WriteAllText(client, "{\"installed\":{\"client_id\":\"id.apps.googleusercontent.com\",\"client_secret\":\"secret\"}}");
+        // A browser whose user first lands a stray callback, then denies consent.
+        var browser = Path.Combine(drive.Dir.Path, "xdg-open");
+        File.WriteAllText(browser, "#!/usr/bin/env python3\nimport sys, urllib.parse, urllib.request\nq = dict(urllib.parse.parse_qsl(urllib.parse.urlsplit(sys.argv[1]).query))\n" +
+            "for query in ('state=stray&code=x', 'state=' + urllib.parse.quote(q['state']) + '&error=access_denied'):\n" +
+            "    try: urllib.request.urlopen(q['redirect_uri'] + '?' + query, timeout=5).read()\n    except Exception: pass\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + browser)!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", drive.Dir.Path + ":" + path);
+        try { Assert.Equal("OAUTH_CONSENT_DENIED", (await Assert.ThrowsAsync<DriveFailure>(() => GoogleDriveAuthorization.Authorize(client, drive.Integration, drive.Credentials, default))).Code); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }

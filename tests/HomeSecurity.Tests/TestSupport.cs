@@ -120,7 +120,7 @@ internal sealed class PageSide : IDisposable
 
     public System.Text.Json.JsonElement Document(int seconds = 30) => Next(e => e.ValueKind == System.Text.Json.JsonValueKind.Object && e.TryGetProperty("document", out _), seconds);
 
-    public void Send(object message) => writer!.WriteLine(System.Text.Json.JsonSerializer.Serialize(message));
+    public void Send(object message) => writer!.WriteLine(message as string ?? System.Text.Json.JsonSerializer.Serialize(message));
 
     public void Dispose() { connection?.Close(); listener.Stop(); }
 }
