@@ -155,7 +155,7 @@ public class NetworkTests
         var spool = Path.Combine(home.Path, "HomeSecurityAgent", "recording-spool");
         await Wait.For(() => Directory.GetFiles(spool).Length == 0, 60);
         var uploaded = JsonDocument.Parse(File.ReadAllText(Path.Combine(State, "state.json"))).RootElement.GetProperty("files").EnumerateObject()
-            .Single(file => file.Value.GetProperty("name").GetString() == "kamera-2026-12-13_11-00-00.mp4").Value;
+            .Single(file => file.Value.GetProperty("name").GetString() == "kamera-2026-12-13_11-00-00.mp4" && file.Value.GetProperty("parents")[0].GetString() == folder).Value;
         Assert.Equal(bytes.Length.ToString(), uploaded.GetProperty("size").GetString());
     }
 
@@ -225,6 +225,8 @@ public class NetworkTests
         {
             // The relaunched program is the updater's child: end it and the agent it started.
             System.Diagnostics.Process.Start("pkill", "-f " + install.Path)!.WaitForExit();
+            File.Delete(Path.Combine(channel, "desktop-update.json"));
+            File.Delete(zip);
         }
     }
 }
