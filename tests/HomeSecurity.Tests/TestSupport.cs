@@ -14,7 +14,8 @@ internal sealed class TempDir : IDisposable
 
 /// <summary>
 /// A program of this build started the way a user starts it, mono Program.exe args, in a terminal
-/// (script(1) gives it one, so that Ctrl+C reaches it as a keypress); its output is read by line.
+/// (script(1) gives it one, so that Ctrl+C reaches it as a keypress; script's shell, dash where SHELL is
+/// unset, is replaced by the program so that only the program receives it); its output is read by line.
 /// </summary>
 internal sealed class Run : IDisposable
 {
@@ -28,8 +29,8 @@ internal sealed class Run : IDisposable
     /// <summary>Without a terminal, what the program starts outlives it, as on Windows.</summary>
     public Run(string program, IDictionary<string, string>? environment, bool terminal, params string[] args)
     {
-        var line = string.Join(" ", new[] { "mono", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) }.Concat(args).Select(arg => "'" + arg + "'"));
-        var start = terminal ? new ProcessStartInfo("script", "-qfec \"" + line + "\" /dev/null") : new ProcessStartInfo("sh", "-c \"exec " + line + "\"");
+        var line = "exec " + string.Join(" ", new[] { "mono", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) }.Concat(args).Select(arg => "'" + arg + "'"));
+        var start = terminal ? new ProcessStartInfo("script", "-qfec \"" + line + "\" /dev/null") : new ProcessStartInfo("sh", "-c \"" + line + "\"");
         start.UseShellExecute = false;
         start.RedirectStandardOutput = start.RedirectStandardError = start.RedirectStandardInput = true;
         start.EnvironmentVariables["TERM"] = "xterm";
