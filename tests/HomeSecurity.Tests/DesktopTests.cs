@@ -63,7 +63,8 @@ public class DesktopTests
         page.Send(new { type = "camera-state", role = "webrtc", live = true, fps = 25 });
         Wait.For(() => File.ReadAllText(diagnostics).Contains("\"fps\":25")).Wait();
         desktop.Dispose();
-        Assert.False(AgentAnswers(), "The agent the desktop started outlived it.");
+        // With its terminal gone the desktop ends, and the agent in its process group a moment later.
+        Assert.True(SpinWait.SpinUntil(() => !AgentAnswers(), TimeSpan.FromSeconds(10)), "The agent the desktop started outlived it.");
     }
 
     [Fact]
