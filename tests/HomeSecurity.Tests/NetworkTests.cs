@@ -121,12 +121,15 @@ public class NetworkTests
         Assert.Equal("AUTH_URL_REJECTED", SignIn("https://evil.example/auth/v1/authorize?provider=google").GetProperty("error").GetString());
         Assert.Equal("AUTH_CANCELLED", SignIn(url, cancel: true).GetProperty("error").GetString());
 
-        // External links: a Drive folder goes to the system browser, any other page does not.
-        page.Send("open https://homesecurity.example/kamera/polityka-prywatnosci.html?x=1");
-        page.Send("open https://drive.google.com/drive/folders/abcdefghij12");
+        // External links: a Drive folder goes to the system browser, any other page does not. Both are
+        // new to this run, as the browser's history is shared by every run.
+        var folder = Guid.NewGuid().ToString("N");
+        var other = Guid.NewGuid().ToString("N");
+        page.Send("open https://homesecurity.example/kamera/polityka-prywatnosci.html?x=" + other);
+        page.Send("open https://drive.google.com/drive/folders/" + folder);
         var history = Path.Combine(State, "browser-history.txt");
-        Wait.For(() => File.Exists(history) && File.ReadAllText(history).Contains("drive/folders/abcdefghij12")).Wait();
-        Assert.DoesNotContain("polityka", File.ReadAllText(history));
+        Wait.For(() => File.Exists(history) && File.ReadAllText(history).Contains("drive/folders/" + folder)).Wait();
+        Assert.DoesNotContain(other, File.ReadAllText(history));
     }
 
     [Fact]
