@@ -25,7 +25,9 @@ public class DesktopTests
 
         Assert.Equal(200, page.Document().GetProperty("status").GetInt32());
         page.Send(new { type = "desktop.update.visibility", visible = true });
-        Assert.True(page.Next("desktop.update.state").TryGetProperty("installedVersion", out _));
+        // Once the panel has been visible, a check may run and no state asks for a restart.
+        page.Send(new { type = "desktop.update.check" });
+        page.Next(e => e.ValueKind == JsonValueKind.Object && e.TryGetProperty("restartRequired", out var restart) && restart.ValueKind == JsonValueKind.False);
 
         JsonElement ping = default;
         for (var attempt = 0; attempt < 20 && ping.ValueKind != JsonValueKind.Object; attempt++)
