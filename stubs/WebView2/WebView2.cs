@@ -16,16 +16,17 @@ using System.Text.RegularExpressions;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications, OtherSensors, ClipboardRead }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2WebResourceContext { All, Document, Stylesheet, Image, Media, Font, Script, XmlHttpRequest, Fetch }
-    public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
-    public enum CoreWebView2ProcessFailedReason { Unexpected, Unresponsive, Terminated, Crashed, LaunchFailed, OutOfMemory }
+    public enum CoreWebView2PermissionKind { Microphone, Camera, Geolocation }
+    public enum CoreWebView2PermissionState { Allow, Deny }
+    public enum CoreWebView2WebResourceContext { All, Document }
+    public enum CoreWebView2CapturePreviewImageFormat { Png }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited }
+    public enum CoreWebView2ProcessFailedReason { Unexpected }
 
-    public sealed class CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null)
+    public sealed class CoreWebView2EnvironmentOptions
     {
-        public string? AdditionalBrowserArguments { get; } = additionalBrowserArguments;
+        /// <summary>The stand-in starts no browser, so the arguments go nowhere.</summary>
+        public CoreWebView2EnvironmentOptions(string? additionalBrowserArguments = null) { }
     }
 
     public sealed class CoreWebView2Environment
@@ -49,10 +50,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WebResourceRequest(string uri) { public string Uri { get; } = uri; }
 
-    public sealed class CoreWebView2WebResourceRequestedEventArgs(string uri, CoreWebView2WebResourceContext context) : EventArgs
+    public sealed class CoreWebView2WebResourceRequestedEventArgs(string uri) : EventArgs
     {
         public CoreWebView2WebResourceRequest Request { get; } = new(uri);
-        public CoreWebView2WebResourceContext ResourceContext { get; } = context;
         public CoreWebView2WebResourceResponse? Response { get; set; }
     }
 
@@ -77,8 +77,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2ProcessFailedEventArgs : EventArgs
     {
-        public CoreWebView2ProcessFailedKind ProcessFailedKind { get; init; }
-        public CoreWebView2ProcessFailedReason Reason { get; init; }
+        public CoreWebView2ProcessFailedKind ProcessFailedKind { get; }
+        public CoreWebView2ProcessFailedReason Reason { get; }
     }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs(string uri, bool userInitiated) : EventArgs
@@ -151,7 +151,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) return;
             Source = uri;
-            var request = new CoreWebView2WebResourceRequestedEventArgs(uri, CoreWebView2WebResourceContext.Document);
+            var request = new CoreWebView2WebResourceRequestedEventArgs(uri);
             if (filters.Any(filter => filter.IsMatch(uri))) WebResourceRequested?.Invoke(this, request);
             // There is no network behind the stand-in: a document no handler answers is not found.
             ToPage(System.Text.Json.JsonSerializer.Serialize(new { document = uri, status = request.Response?.StatusCode ?? 404 }));
@@ -166,7 +166,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             using var image = new Bitmap(Math.Max(1, control.Width), Math.Max(1, control.Height));
             control.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
-            image.Save(stream, format == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
+            image.Save(stream, ImageFormat.Png);
             return Task.CompletedTask;
         }
     }
