@@ -89,15 +89,17 @@ public static class GoogleDriveAuthorization
                 var request = Encoding.ASCII.GetString(bytes, 0, used).Split("\r\n")[0].Split(' ');
                 if (request.Length != 3 || request[0] != "GET" || !request[1].StartsWith("/?", StringComparison.Ordinal)) continue;
                 var values = new Dictionary<string, string>();
+                var malformed = false;
                 foreach (var pair in request[1][2..].Split('&'))
                 {
                     var keyValue = pair.Split('=', 2);
-                    // A duplicate or value-less query parameter aborts the flow rather than
-                    // letting a later value shadow an earlier one.
+                    // A duplicate or value-less query parameter makes the request malformed, so it
+                    // is skipped rather than letting a later value shadow an earlier one.
                     if (keyValue.Length != 2 || !values.TryAdd(Uri.UnescapeDataString(keyValue[0]),
                         Uri.UnescapeDataString(keyValue[1].Replace('+', ' '))))
-                        throw new DriveFailure("OAUTH_CALLBACK_INVALID", true);
+                        malformed = true;
                 }
+                if (malformed) continue;
                 // The state is checked before any reply is sent, so the browser confirmation page
                 // is shown only to the request that carries this flow's state.
                 if (!values.TryGetValue("state", out var received) || received != state) continue;
