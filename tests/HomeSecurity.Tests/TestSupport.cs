@@ -128,7 +128,7 @@ internal sealed class PageSide : IDisposable
 
 internal static class Desktop
 {
-    public static string Program => System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_HomeSecurityDesktop/bin/Debug/HomeSecurityDesktop.exe"));
+    public static string Program => System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../HomeSecurityDesktop/bin/Debug/HomeSecurityDesktop.exe"));
 
     public static Run Start(string home, PageSide? page, params string[] args)
     {
