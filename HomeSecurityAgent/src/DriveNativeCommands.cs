@@ -61,7 +61,7 @@ public static class DriveNativeCommands
       // rather than through the while condition.
       while(!stop.IsCancellationRequested){await worker.RunOne(stop.Token);await Task.Delay(1000,stop.Token);}break;}
     case "--drive-worker-once" when args.Length==1:
-     using(var api2=new GoogleDriveApi(credentials,sessionDirectory:Path.Combine(directory,"drive-sessions"))){await new DriveUploadWorker(queue,api2).RunOne(stop.Token);}Console.WriteLine("Google Drive: one queue iteration completed; inspect job status for server confirmation.");break;
+     using(var api=new GoogleDriveApi(credentials,sessionDirectory:Path.Combine(directory,"drive-sessions"))){await new DriveUploadWorker(queue,api).RunOne(stop.Token);}Console.WriteLine("Google Drive: one queue iteration completed; inspect job status for server confirmation.");break;
     // A known command with the wrong argument count also falls through to here.
     default:throw new ArgumentException("Invalid native Drive command arguments.");
    }
