@@ -655,10 +655,10 @@ internal static class Program
                     WriteDiagnostic("media-permission-allowed", new { e.Uri, kind = e.PermissionKind.ToString() });
                 }
             };
-            var neonOAuth = new DesktopAccountOAuth();
-            CancellationTokenSource? neonSignInTimeout = null;
-            string? neonSignInRequest = null;
-            FormClosed += (_, _) => neonOAuth.Dispose();
+            var accountOAuth = new DesktopAccountOAuth();
+            CancellationTokenSource? signInTimeout = null;
+            string? signInRequest = null;
+            FormClosed += (_, _) => accountOAuth.Dispose();
             webView.CoreWebView2.WebMessageReceived += async (_, e) =>
             {
                 // Messages are accepted only from the page currently shown, and only if it is
@@ -675,9 +675,9 @@ internal static class Program
                         {
                             if (root.TryGetProperty("id", out var cancelId) &&
                                 cancelId.ValueKind == JsonValueKind.String &&
-                                cancelId.GetString() == neonSignInRequest &&
-                                neonSignInTimeout is not null)
-                                neonSignInTimeout.Cancel();
+                                cancelId.GetString() == signInRequest &&
+                                signInTimeout is not null)
+                                signInTimeout.Cancel();
                             return;
                         }
                         var neon = type.GetString() == "desktop.auth.neon";
@@ -694,24 +694,24 @@ internal static class Program
                             var stateRequest = requestId.GetString()!;
                             // Only one sign-in runs at a time. A second request while one is open
                             // is ignored, not queued.
-                            if (neonSignInRequest is not null) return;
-                            neonSignInRequest = stateRequest;
+                            if (signInRequest is not null) return;
+                            signInRequest = stateRequest;
                             // The timeout source is cancelled by a matching desktop.auth.cancel
                             // message or by any navigation, which ends the browser sign-in wait.
                             using var timeout = new CancellationTokenSource();
-                            neonSignInTimeout = timeout;
-                            var authStateAtStart = e.Source;
+                            signInTimeout = timeout;
+                            var sourceAtStart = e.Source;
                             try
                             {
                                 var oauth = neon
-                                    ? await neonOAuth.SignInNeonAsync(authorizationUrl,
+                                    ? await accountOAuth.SignInNeonAsync(authorizationUrl,
                                         url => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }), timeout.Token)
-                                    : await neonOAuth.SignInAsync(authorizationUrl,
+                                    : await accountOAuth.SignInAsync(authorizationUrl,
                                         url => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }), timeout.Token);
                                 // Kod przekazujemy tylko wtedy, gdy panel nadal pokazuje to samo zaufane źródło.
                                 if (!IsDisposed &&
-                                    webView.CoreWebView2.Source == authStateAtStart &&
-                                    AgentWebViewBridge.Trusted(authStateAtStart))
+                                    webView.CoreWebView2.Source == sourceAtStart &&
+                                    AgentWebViewBridge.Trusted(sourceAtStart))
                                 {
                                     webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new
                                     {
@@ -730,8 +730,8 @@ internal static class Program
                             }
                             finally
                             {
-                                neonSignInTimeout = null;
-                                neonSignInRequest = null;
+                                signInTimeout = null;
+                                signInRequest = null;
                             }
                             return;
                         }
@@ -791,7 +791,7 @@ internal static class Program
             {
                 panelUnlocked = false;
                 updateBar.Visible = CanUseNativeUpdate && HasUpdateOffer;
-                neonSignInTimeout?.Cancel();
+                signInTimeout?.Cancel();
             };
             webView.CoreWebView2.ProcessFailed += (_, e) =>
                 WriteDiagnostic("webview-process-failed", new { reason = e.Reason.ToString(), kind = e.ProcessFailedKind.ToString() });
