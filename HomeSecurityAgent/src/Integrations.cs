@@ -70,8 +70,7 @@ public sealed class IntegrationCredentials
 
     public IntegrationMetadata? GetMetadata(Guid id)
     {
-        var stored = Read(id);
-        return stored?.Metadata;
+        return Read(id)?.Metadata;
     }
 
     internal string DriveRevision(Guid id)

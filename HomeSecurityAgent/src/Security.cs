@@ -27,7 +27,7 @@ public sealed class SecretStore
 	/// <summary>Writes atomic file.</summary>
 	public void Save(string id,byte[] secret){int size=secret.Length;if(size<16||size>16384)throw new ArgumentException("Invalid secret size.");var path=PathFor(id);var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{var protectedSecret=System.Security.Cryptography.ProtectedData.Protect(secret,null,System.Security.Cryptography.DataProtectionScope.CurrentUser);using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(protectedSecret);stream.Flush(true);}File.Move(temp,path,overwrite:true);}finally{if(File.Exists(temp))File.Delete(temp);}}
 	/// <summary>Reads and decrypts from this path.</summary>
-	public byte[]? Read(string id){var path=PathFor(id);if(File.Exists(path)){var attributes=File.GetAttributes(path);if((attributes&FileAttributes.ReparsePoint)!=0||new FileInfo(path).Length>32768)throw new IOException("Invalid encrypted file.");}return File.Exists(path)?System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(path),null,System.Security.Cryptography.DataProtectionScope.CurrentUser):null;}
+	public byte[]? Read(string id){var path=PathFor(id);if(File.Exists(path)){if((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0||new FileInfo(path).Length>32768)throw new IOException("Invalid encrypted file.");}return File.Exists(path)?System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(path),null,System.Security.Cryptography.DataProtectionScope.CurrentUser):null;}
 }
 /// <summary>Queue claim returned to the worker.</summary>
 public sealed record JobLease(Guid Id,string InputName,string Token,int Attempt);

@@ -77,8 +77,7 @@ public sealed class SyntheticFileWorker
                 File.Move(temp, artifact);
             }
             if ((File.GetAttributes(artifact) & FileAttributes.ReparsePoint) != 0) throw new IOException("Reparse receipt rejected.");
-            var receipt = new FileInfo(artifact);
-            if (receipt.Length > 4096) throw new IOException("Receipt exceeds limit.");
+            if (new FileInfo(artifact).Length > 4096) throw new IOException("Receipt exceeds limit.");
             using var doc = JsonDocument.Parse(await File.ReadAllTextAsync(artifact, cancellation));
             // A receipt that exists but names another job or input is treated as an I/O failure
             // rather than accepted.

@@ -118,11 +118,10 @@ public sealed class SyntheticJobs(AgentDatabase database, Func<DateTimeOffset>? 
 
     public static void ValidateName(string name)
     {
-        var len = name.Length;
         // Names must be a single flat component of ASCII letters, digits, '-', '_' or '.', 1 to
         // 100 characters, not starting or ending with a dot. This keeps them from carrying a path
         // separator.
-        if (len is < 1 or > 100 || name.StartsWith('.') || name.EndsWith('.') || name.Any(ch => !(char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_' or '.'))) throw new ArgumentException("Flat ASCII filename required.");
+        if (name.Length is < 1 or > 100 || name.StartsWith('.') || name.EndsWith('.') || name.Any(ch => !(char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_' or '.'))) throw new ArgumentException("Flat ASCII filename required.");
         // Only the part before the first dot is checked, so "con.txt" and "COM1.log" are rejected.
         // Any stem starting with COM or LPT is refused, not just numbered device names.
         var stem = name.Split('.')[0].ToUpperInvariant();

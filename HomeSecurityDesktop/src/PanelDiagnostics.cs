@@ -33,7 +33,7 @@ internal static class PanelDiagnostics {
         && role.ValueKind == JsonValueKind.String) {
         var value = role.GetString();
         // Only these two role values pass; any other role is silently omitted.
-        if (value == "transmitter" || value == "webrtc") projected["role"] = role.GetString();
+        if (value == "transmitter" || value == "webrtc") projected["role"] = value;
       }
       foreach (var key in new[] { "live", "recording" }) {
         if (root.TryGetProperty(key, out var item)

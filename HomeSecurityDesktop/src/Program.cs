@@ -1203,8 +1203,7 @@ internal static class Program
                 string actual;
                 using (target = File.OpenRead(temporaryPath))
                 {
-                    var hash = await SHA256.HashDataAsync(target);
-                    actual = Convert.ToHexString(hash);
+                    actual = Convert.ToHexString(await SHA256.HashDataAsync(target));
                 }
                 if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
                 {

@@ -109,8 +109,7 @@ internal sealed partial class RecordingStorageBridge : IDisposable
         if (!sessionOpen || generation != navigation || source != web.Source || lifetime.IsCancellationRequested) return;
         try
         {
-            var message = JsonSerializer.Serialize(new { type = "storage.result", id, result, error }, AgentProtocol.Json);
-            web.PostWebMessageAsJson(message);
+            web.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "storage.result", id, result, error }, AgentProtocol.Json));
         }
         catch (InvalidOperationException) { }
     }
